@@ -9,6 +9,7 @@
  */
 using System;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 public partial class DynamicCodeEmitter
 {
@@ -280,6 +281,23 @@ public partial class DynamicCodeEmitter
         {
             return boxedObject;
         }
+
+        /// <summary>
+        /// The struct is copied out from the address, the field is set on that copy, and the copy
+        /// is written back to the same address.
+        /// </summary>
+        public override void SetFieldValue(FieldInfo field, object value)
+        {
+            object obj = Marshal.PtrToStructure(ToIntPtr(), field.DeclaringType);
+            field.SetValue(obj, value);
+            Marshal.StructureToPtr(obj, ToIntPtr(), false);
+        }
+
+        public PointerValue(object box, Type type)
+        {
+            boxedType = type;
+            SetValue(box);
+        }
     }
 
     private sealed partial class ObjectValue : ConvertibleValue
@@ -334,6 +352,11 @@ public partial class DynamicCodeEmitter
         {
             // Returns the same type whatever struct is held.
             return typeof(ValueType);
+        }
+
+        public ObjectValue(object o)
+        {
+            SetValue(o);
         }
     }
 
@@ -420,6 +443,11 @@ public partial class DynamicCodeEmitter
             // Checks the wrapped reference, not the wrapped content.
             return wrapped != null;
         }
+
+        public ValueWrapper(StackValue value)
+        {
+            wrapped = value;
+        }
     }
 
     private sealed partial class PairValue : MemberValue
@@ -450,6 +478,12 @@ public partial class DynamicCodeEmitter
             // Runs after second is written so that first receives whatever second actually stored,
             // which leaves both holding the same value.
             first.SetValue(second.GetValue());
+        }
+
+        public PairValue(StackValue second, StackValue first)
+        {
+            this.second = second;
+            this.first = first;
         }
     }
 }

@@ -221,6 +221,11 @@ public partial class DynamicCodeEmitter
 		{
 			method = (MethodBase)value;
 		}
+
+		public MethodValue(MethodBase value)
+		{
+			method = value;
+		}
 	}
 
 	/// <summary>
@@ -346,6 +351,11 @@ public partial class DynamicCodeEmitter
 			}
 			return new Int64Value((long)value);
 		}
+
+		public IntPtrValue(nint value)
+		{
+			SetValue(value);
+		}
 	}
 
 	/// <summary>
@@ -468,6 +478,11 @@ public partial class DynamicCodeEmitter
 		public override Type GetNativeType()
 		{
 			return typeof(nuint);
+		}
+
+		public UIntPtrValue(nuint value)
+		{
+			SetValue(value);
 		}
 	}
 
@@ -643,11 +658,37 @@ public partial class DynamicCodeEmitter
 		{
 			return inner.ToInt64();
 		}
+
+		public EnumValue(Enum value)
+		{
+			SetValue(value);
+		}
 	}
 
 	private sealed partial class PointerOperand : MemberValue
 	{
 		private Type type;
 		private nint address;
+
+		public PointerOperand(Type type, nint address)
+		{
+			this.type = type;
+			this.address = address;
+		}
+
+		public override object GetValue()
+		{
+			return Marshal.PtrToStructure(address, type);
+		}
+
+		public override void SetValue(object value)
+		{
+			Marshal.StructureToPtr(value, address, false);
+		}
+
+		public override StackValue Clone()
+		{
+			return new PointerOperand(type, address);
+		}
 	}
 }

@@ -6,6 +6,7 @@ public partial class DynamicCodeEmitter
 {
   private sealed partial class DoubleValue : ConvertibleValue
   {
+    private double doubleValue;
 
     public override TypeCode GetTypeCode()
     {
@@ -167,6 +168,16 @@ public partial class DynamicCodeEmitter
     {
       doubleValue = value;
     }
+
+    public override StackValue Clone()
+    {
+      return new DoubleValue(doubleValue);
+    }
+
+    public override void SetValue(object value)
+    {
+      doubleValue = Convert.ToDouble(value);
+    }
   }
   private sealed partial class StringValue : ConvertibleValue
   {
@@ -207,6 +218,11 @@ public partial class DynamicCodeEmitter
     public override TypeCode GetTypeCode()
     {
       return TypeCode.Object;
+    }
+
+    public StringValue(string value)
+    {
+      stringValue = value;
     }
   }
 
@@ -463,6 +479,11 @@ public partial class DynamicCodeEmitter
     {
       return charValue;
     }
+
+    public CharValue(char value)
+    {
+      charValue = value;
+    }
   }
   //Этот класс позволяет сконвертировать byte в байт и из байта
   private sealed class ByteValue : StackValue
@@ -596,6 +617,11 @@ public partial class DynamicCodeEmitter
     {
       return typeof(sbyte);
     }
+
+    public SByteValue(sbyte value)
+    {
+      sbyteValue = value;
+    }
   }
   //Этот класс позволяет сконвертировать uint в байт и из байта
   private sealed partial class UInt32Value : StackValue
@@ -664,6 +690,11 @@ public partial class DynamicCodeEmitter
     public override uint ToUInt32()
     {
       return uint32Value;
+    }
+
+    public UInt32Value(uint value)
+    {
+      uint32Value = value;
     }
   }
   //Этот класс позволяет сконвертировать ulong в байт и из байта
@@ -743,6 +774,11 @@ public partial class DynamicCodeEmitter
     {
       return (sbyte)uint64Value;
     }
+
+    public UInt64Value(ulong value)
+    {
+      uint64Value = value;
+    }
   }
   private sealed partial class ExceptionValue : ConvertibleValue
   {
@@ -801,6 +837,11 @@ public partial class DynamicCodeEmitter
       // object show through both.
       object value = objectValue;
       return new ExceptionValue(value);
+    }
+
+    public ExceptionValue(object value)
+    {
+      objectValue = value;
     }
   }
   private sealed partial class PointerValue : ConvertibleValue
