@@ -288,9 +288,10 @@ public partial class DynamicCodeEmitter
         /// </summary>
         public override void SetFieldValue(FieldInfo field, object value)
         {
-            object obj = Marshal.PtrToStructure(ToIntPtr(), field.DeclaringType);
+            IntPtr address = ToIntPtr();
+            object obj = Marshal.PtrToStructure(address, field.DeclaringType);
             field.SetValue(obj, value);
-            Marshal.StructureToPtr(obj, ToIntPtr(), false);
+            Marshal.StructureToPtr(obj, address, false);
         }
 
         public PointerValue(object box, Type type)

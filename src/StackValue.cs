@@ -319,50 +319,19 @@ public partial class DynamicCodeEmitter
       return int32Value;
     }
 
-    public override IntPtr ToIntPtr()
-    {
-      return new IntPtr(int32Value);
-    }
-
     public override UIntPtr ToUIntPtr()
     {
       return new UIntPtr((uint)int32Value);
     }
 
     /// <summary>
-    /// Checked, like DoubleValue.ChangeType. With fromUnsigned the value is first read as uint, so
-    /// -1 to UInt32 gives 4294967295 with the flag and throws OverflowException without it.
+    /// Checked, like DoubleValue.ChangeType, by Int64Value's rules. With fromUnsigned the value is
+    /// first read as uint, so -1 to UInt32 gives 4294967295 with the flag and throws
+    /// OverflowException without it.
     /// </summary>
     public override object ChangeType(Type targetType, bool fromUnsigned)
     {
-      long value = fromUnsigned ? (uint)int32Value : int32Value;
-      if (targetType == typeof(IntPtr))
-        return new IntPtr(value);
-      else if (targetType == typeof(UIntPtr))
-        return new UIntPtr(checked((ulong)value));
-      switch (Type.GetTypeCode(targetType))
-      {
-        case TypeCode.Byte:
-          return checked((byte)value);
-        case TypeCode.SByte:
-          return checked((sbyte)value);
-        case TypeCode.Int16:
-          return checked((short)value);
-        case TypeCode.UInt16:
-          return checked((ushort)value);
-        case TypeCode.Int32:
-          return checked((int)value);
-        case TypeCode.UInt32:
-          return checked((uint)value);
-        case TypeCode.Int64:
-          return value;
-        case TypeCode.UInt64:
-          return checked((ulong)value);
-        case TypeCode.Double:
-          return (double)value;
-        default:
-          throw new ArgumentException();
-      }
+      return new Int64Value(fromUnsigned ? (uint)int32Value : int32Value).ChangeType(targetType, false);
     }
   }
 
@@ -461,18 +430,8 @@ public partial class DynamicCodeEmitter
       return int64Value;
     }
 
-    public override IntPtr ToIntPtr()
-    {
-      return new IntPtr(int64Value);
-    }
-
-    public override UIntPtr ToUIntPtr()
-    {
-      return new UIntPtr((ulong)int64Value);
-    }
-
     /// <summary>
-    /// Checked, like Int32Value.ChangeType; with fromUnsigned the value is first read as ulong.
+    /// Checked, like DoubleValue.ChangeType; with fromUnsigned the value is first read as ulong.
     /// </summary>
     public override object ChangeType(Type targetType, bool fromUnsigned)
     {
