@@ -83,13 +83,17 @@ public partial class DynamicCodeEmitter
 		/// <summary>
 		/// Stack values usually arrive as Int32 or Int64, so they are converted to the element's
 		/// exact primitive type first. For example, a boxed int 65 stored into a char[] becomes
-		/// 'A', while 300 stored into a byte[] makes Convert throw OverflowException. Other element
-		/// types, such as float, bool or reference types, pass through unchanged.
+		/// 'A', a non-zero int stored into a bool[] becomes true, while 300 stored into a byte[] makes
+		/// Convert throw OverflowException. Other element types, such as float or reference types,
+		/// pass through unchanged.
 		/// </summary>
 		public override void SetValue(object value)
 		{
 			switch (Type.GetTypeCode(array.GetType().GetElementType()))
 			{
+			case TypeCode.Boolean:
+				value = Convert.ToBoolean(value);
+				break;
 			case TypeCode.Char:
 				value = Convert.ToChar(value);
 				break;

@@ -169,6 +169,9 @@ public partial class DynamicCodeEmitter
       long[] longs = new long[1];
       new ArrayElementRef(longs, 0).SetValue(-3);
       Assert.Equal(-3L, longs[0]);
+      bool[] flags = new bool[1];
+      new ArrayElementRef(flags, 0).SetValue(1);
+      Assert.True(flags[0]);
       object[] objects = new object[1];
       ArrayElementRef any = new ArrayElementRef(objects, 0);
       any.SetValue((short)4);
