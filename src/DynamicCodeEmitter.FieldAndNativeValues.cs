@@ -98,53 +98,29 @@ public partial class DynamicCodeEmitter
 				value = Convert.ToChar(value);
 				break;
 			case TypeCode.SByte:
-			{
-				object value2 = Convert.ToSByte(value);
-				value = value2;
+				value = Convert.ToSByte(value);
 				break;
-			}
 			case TypeCode.Byte:
-			{
-				object value3 = Convert.ToByte(value);
-				value = value3;
+				value = Convert.ToByte(value);
 				break;
-			}
 			case TypeCode.Int16:
-			{
-				object value4 = Convert.ToInt16(value);
-				value = value4;
+				value = Convert.ToInt16(value);
 				break;
-			}
 			case TypeCode.UInt16:
-			{
-				object value5 = Convert.ToUInt16(value);
-				value = value5;
+				value = Convert.ToUInt16(value);
 				break;
-			}
 			case TypeCode.Int32:
-			{
-				object value6 = Convert.ToInt32(value);
-				value = value6;
+				value = Convert.ToInt32(value);
 				break;
-			}
 			case TypeCode.UInt32:
-			{
-				object value7 = Convert.ToUInt32(value);
-				value = value7;
+				value = Convert.ToUInt32(value);
 				break;
-			}
 			case TypeCode.Int64:
-			{
-				object value8 = Convert.ToInt64(value);
-				value = value8;
+				value = Convert.ToInt64(value);
 				break;
-			}
 			case TypeCode.UInt64:
-			{
-				object value9 = Convert.ToUInt64(value);
-				value = value9;
+				value = Convert.ToUInt64(value);
 				break;
-			}
 			}
 			array.SetValue(value, index);
 		}
@@ -170,8 +146,7 @@ public partial class DynamicCodeEmitter
 		/// </summary>
 		public override void SetFieldValue(FieldInfo field, object value)
 		{
-			object obj;
-			obj = GetValue();
+			object obj = GetValue();
 			field.SetValue(obj, value);
 			if (obj is ValueType)
 			{
@@ -353,7 +328,7 @@ public partial class DynamicCodeEmitter
 			{
 				return new Int32Value((int)value);
 			}
-			return new Int64Value((long)value);
+			return new Int64Value(value);
 		}
 
 		public IntPtrValue(nint value)
@@ -467,11 +442,9 @@ public partial class DynamicCodeEmitter
 		{
 			if (IntPtr.Size == 4)
 			{
-				uint num = (uint)value;
-				return new Int32Value((int)num);
+				return new Int32Value((int)value);
 			}
-			ulong value2 = (ulong)value;
-			return new Int64Value((long)value2);
+			return new Int64Value((long)value);
 		}
 
 		public override long ToInt64()
@@ -516,11 +489,9 @@ public partial class DynamicCodeEmitter
 		{
 			if (IntPtr.Size == 4)
 			{
-				ulong value = ToUInt32();
-				return new UIntPtr((ulong)value);
+				return new UIntPtr(ToUInt32());
 			}
-			ulong value2 = ToUInt64();
-			return new UIntPtr((ulong)value2);
+			return new UIntPtr(ToUInt64());
 		}
 
 		/// <summary>
@@ -580,11 +551,9 @@ public partial class DynamicCodeEmitter
 		{
 			if (IntPtr.Size != 4)
 			{
-				long value = ToInt64();
-				return new IntPtr((long)value);
+				return new IntPtr(ToInt64());
 			}
-			int value2 = ToInt32();
-			return new IntPtr((long)value2);
+			return new IntPtr(ToInt32());
 		}
 
 		/// <summary>
@@ -623,27 +592,15 @@ public partial class DynamicCodeEmitter
 			case TypeCode.SByte:
 			case TypeCode.Int16:
 			case TypeCode.Int32:
-			{
-				int value2 = Convert.ToInt32((object)value);
-				return new Int32Value(value2);
-			}
+				return new Int32Value(Convert.ToInt32(value));
 			case TypeCode.Byte:
 			case TypeCode.UInt16:
 			case TypeCode.UInt32:
-			{
-				uint value3 = Convert.ToUInt32((object)value);
-				return new Int32Value((int)value3);
-			}
+				return new Int32Value((int)Convert.ToUInt32(value));
 			case TypeCode.Int64:
-			{
-				long value4 = Convert.ToInt64((object)value);
-				return new Int64Value(value4);
-			}
+				return new Int64Value(Convert.ToInt64(value));
 			case TypeCode.UInt64:
-			{
-				ulong value5 = Convert.ToUInt64((object)value);
-				return new Int64Value((long)value5);
-			}
+				return new Int64Value((long)Convert.ToUInt64(value));
 			}
 			throw new InvalidOperationException();
 		}

@@ -254,8 +254,7 @@ public partial class DynamicCodeEmitter
 
         public override ulong ToUInt64()
         {
-            PointerValue pointer = this;
-            return pointer.innerValue.ToUInt64();
+            return innerValue.ToUInt64();
         }
 
         public override long ToInt64()
@@ -465,7 +464,7 @@ public partial class DynamicCodeEmitter
 
         public override StackValue Clone()
         {
-            return new PairValue(this.second, first);
+            return new PairValue(second, first);
         }
 
         public override object GetValue()

@@ -104,8 +104,7 @@ public partial class DynamicCodeEmitter
         return new IntPtr(checked((long)doubleValue));
       else if (targetType == typeof(UIntPtr))
         return new UIntPtr(checked((ulong)doubleValue));
-      TypeCode typeCode = Type.GetTypeCode(targetType);
-      switch (typeCode)
+      switch (Type.GetTypeCode(targetType))
       {
         case TypeCode.Byte:
           return checked((byte)doubleValue);
@@ -195,8 +194,7 @@ public partial class DynamicCodeEmitter
 
     public override StackValue Clone()
     {
-      string value = stringValue;
-      return new StringValue(value);
+      return new StringValue(stringValue);
     }
 
     public override void SetValue(object value)
@@ -281,8 +279,7 @@ public partial class DynamicCodeEmitter
 
     public override StackValue Clone()
     {
-      short value = int16Value;
-      return new Int16Value(value);
+      return new Int16Value(int16Value);
     }
 
     public Int16Value(short value)
@@ -312,8 +309,7 @@ public partial class DynamicCodeEmitter
 
     public override StackValue Clone()
     {
-      ushort value = uint16Value;
-      return new UInt16Value(value);
+      return new UInt16Value(uint16Value);
     }
 
     public override object GetValue()
@@ -385,8 +381,7 @@ public partial class DynamicCodeEmitter
 
     public override StackValue Clone()
     {
-      bool value = boolValue;
-      return new BooleanValue(value);
+      return new BooleanValue(boolValue);
     }
     /// <summary>
     /// The result is an Int32Value holding 1 for true and 0 for false, taken from ToInt32.
@@ -400,7 +395,7 @@ public partial class DynamicCodeEmitter
 
     public override int ToInt32()
     {
-      if (boolValue == true)
+      if (boolValue)
         return 1;
       else
         return 0;
@@ -459,8 +454,7 @@ public partial class DynamicCodeEmitter
 
     public override StackValue Clone()
     {
-      char value = charValue;
-      return new CharValue(value);
+      return new CharValue(charValue);
     }
 
     public override uint ToUInt32()
@@ -602,8 +596,7 @@ public partial class DynamicCodeEmitter
 
     public override StackValue Clone()
     {
-      sbyte value = sbyteValue;
-      return new SByteValue(value);
+      return new SByteValue(sbyteValue);
     }
 
     public override ConvertibleValue ToNumeric()
@@ -652,8 +645,7 @@ public partial class DynamicCodeEmitter
 
     public override StackValue Clone()
     {
-      uint value = uint32Value;
-      return new UInt32Value(value);
+      return new UInt32Value(uint32Value);
     }
 
     /// <summary>
@@ -709,8 +701,7 @@ public partial class DynamicCodeEmitter
 
     public override StackValue Clone()
     {
-      ulong value = uint64Value;
-      return new UInt64Value(value);
+      return new UInt64Value(uint64Value);
     }
 
     public override short ToInt16()
@@ -835,8 +826,7 @@ public partial class DynamicCodeEmitter
     {
       // Copies only the reference, so both wrappers share one object and changes made inside that
       // object show through both.
-      object value = objectValue;
-      return new ExceptionValue(value);
+      return new ExceptionValue(objectValue);
     }
 
     public ExceptionValue(object value)
