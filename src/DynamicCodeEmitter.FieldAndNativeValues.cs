@@ -235,9 +235,9 @@ public partial class DynamicCodeEmitter
 			return inner.ToUInt32();
 		}
 
-		public override object ChangeType(Type conversionType, bool provider)
+		public override object ChangeType(Type targetType, bool fromUnsigned)
 		{
-			return inner.ChangeType(conversionType, provider);
+			return inner.ChangeType(targetType, fromUnsigned);
 		}
 
 		public override StackValue Clone()
@@ -424,9 +424,9 @@ public partial class DynamicCodeEmitter
 			return pointer;
 		}
 
-		public override object ChangeType(Type conversionType, bool provider)
+		public override object ChangeType(Type targetType, bool fromUnsigned)
 		{
-			return inner.ChangeType(conversionType, provider);
+			return inner.ChangeType(targetType, fromUnsigned);
 		}
 
 		public override double ToDouble()
@@ -528,9 +528,9 @@ public partial class DynamicCodeEmitter
 			return inner.ToSingle();
 		}
 
-		public override object ChangeType(Type conversionType, bool provider)
+		public override object ChangeType(Type targetType, bool fromUnsigned)
 		{
-			return inner.ChangeType(conversionType, provider);
+			return inner.ChangeType(targetType, fromUnsigned);
 		}
 
 		public override ulong ToUInt64()

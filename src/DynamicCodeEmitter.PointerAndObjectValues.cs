@@ -58,42 +58,42 @@ public partial class DynamicCodeEmitter
             // pointed-to type.
             if (pointer.GetTypeCode() == TypeCode.UInt32)
             {
-                int num;
+                int sum;
                 if (isUnsigned)
                 {
-                    uint num1 = left.ToUInt32();
-                    uint num2 = right.ToUInt32();
+                    uint leftValue = left.ToUInt32();
+                    uint rightValue = right.ToUInt32();
                     // With a 32-bit unsigned add, 0xFFFFFFF0 + 0x20 throws OverflowException when
                     // checked and wraps to 0x10 otherwise; the cast to int then keeps the bits in
                     // an unchecked context.
-                    num = (int)(checkOverflow ? checked(num1 + num2) : num1 + num2);
+                    sum = (int)(checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue);
                 }
                 else
                 {
-                    int num1 = left.ToInt32();
-                    int num2 = right.ToInt32();
-                    num = checkOverflow ? checked(num1 + num2) : num1 + num2;
+                    int leftValue = left.ToInt32();
+                    int rightValue = right.ToInt32();
+                    sum = checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue;
                 }
-                intPtr = new IntPtr(num);
+                intPtr = new IntPtr(sum);
             }
             else
             {
-                long num3;
+                long sum;
                 if (isUnsigned)
                 {
-                    ulong num4 = left.ToUInt64();
-                    ulong num5 = right.ToUInt64();
+                    ulong leftValue = left.ToUInt64();
+                    ulong rightValue = right.ToUInt64();
                     // Same rule at 64 bits: a checked sum above ulong.MaxValue throws, and an
                     // unchecked one wraps before being reinterpreted as long.
-                    num3 = (long)(checkOverflow ? checked(num4 + num5) : num4 + num5);
+                    sum = (long)(checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue);
                 }
                 else
                 {
-                    long num4 = left.ToInt64();
-                    long num5 = right.ToInt64();
-                    num3 = checkOverflow ? checked(num4 + num5) : num4 + num5;
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
+                    sum = checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue;
                 }
-                intPtr = new IntPtr(num3);
+                intPtr = new IntPtr(sum);
             }
             // The result is reboxed with the pointer operand's native type, so it keeps that
             // pointer type whichever side the pointer came from.
@@ -139,47 +139,46 @@ public partial class DynamicCodeEmitter
             return innerValue.ToUInt32();
         }
 
-        public static StackValue Subtract(StackValue left, StackValue right, bool isUnsigned)
+        public static StackValue Compare(StackValue left, StackValue right, bool isUnsigned)
         {
             // Uses the same operand rule as AddOffset, and only to choose the width.
             PointerValue pointer = left is PointerValue ? (PointerValue)left : (PointerValue)right;
-            int num;
+            int result;
             if (pointer.GetTypeCode() == TypeCode.UInt32)
             {
                 if (isUnsigned)
                 {
-                    uint num1 = left.ToUInt32();
-                    uint num2 = right.ToUInt32();
-                    // Compares instead of subtracting. It gives 64 when the operands are equal, 2
-                    // when left is lower and 8 when left is higher, so left 0x1000 against right
-                    // 0x2000 gives 2.
-                    num = num1 == num2 ? 64 : (num1 <= num2 ? 2 : 8);
+                    uint leftValue = left.ToUInt32();
+                    uint rightValue = right.ToUInt32();
+                    // Gives 64 when the operands are equal, 2 when left is lower and 8 when left is
+                    // higher, so left 0x1000 against right 0x2000 gives 2.
+                    result = leftValue == rightValue ? 64 : (leftValue <= rightValue ? 2 : 8);
                 }
                 else
                 {
-                    int num1 = left.ToInt32();
-                    int num2 = right.ToInt32();
+                    int leftValue = left.ToInt32();
+                    int rightValue = right.ToInt32();
                     // Signedness changes the order: 0xFFFFFFFF against 1 gives 8 when unsigned,
                     // but as -1 against 1 it gives 2 when signed.
-                    num = num1 == num2 ? 64 : (num1 <= num2 ? 2 : 8);
+                    result = leftValue == rightValue ? 64 : (leftValue <= rightValue ? 2 : 8);
                 }
             }
             else
             {
                 if (isUnsigned)
                 {
-                    ulong num4 = left.ToUInt64();
-                    ulong num5 = right.ToUInt64();
-                    num = num4 == num5 ? 64 : (num4 <= num5 ? 2 : 8);
+                    ulong leftValue = left.ToUInt64();
+                    ulong rightValue = right.ToUInt64();
+                    result = leftValue == rightValue ? 64 : (leftValue <= rightValue ? 2 : 8);
                 }
                 else
                 {
-                    long num4 = left.ToInt64();
-                    long num5 = right.ToInt64();
-                    num = num4 == num5 ? 64 : (num4 <= num5 ? 2 : 8);
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
+                    result = leftValue == rightValue ? 64 : (leftValue <= rightValue ? 2 : 8);
                 }
             }
-            return new Int32Value(num);
+            return new Int32Value(result);
         }
 
         public override short ToInt16()
@@ -198,39 +197,39 @@ public partial class DynamicCodeEmitter
             IntPtr intPtr;
             if (pointer.GetTypeCode() == TypeCode.UInt32)
             {
-                int num;
+                int difference;
                 if (isUnsigned)
                 {
-                    uint num1 = left.ToUInt32();
-                    uint num2 = right.ToUInt32();
+                    uint leftValue = left.ToUInt32();
+                    uint rightValue = right.ToUInt32();
                     // With a 32-bit unsigned subtract, 0x10 - 0x20 throws OverflowException when
                     // checked and gives 0xFFFFFFF0 otherwise.
-                    num = (int)(checkOverflow ? checked(num1 - num2) : num1 - num2);
+                    difference = (int)(checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue);
                 }
                 else
                 {
-                    int num1 = left.ToInt32();
-                    int num2 = right.ToInt32();
-                    num = checkOverflow ? checked(num1 - num2) : num1 - num2;
+                    int leftValue = left.ToInt32();
+                    int rightValue = right.ToInt32();
+                    difference = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                 }
-                intPtr = new IntPtr(num);
+                intPtr = new IntPtr(difference);
             }
             else
             {
-                long num3;
+                long difference;
                 if (isUnsigned)
                 {
-                    ulong num4 = left.ToUInt64();
-                    ulong num5 = right.ToUInt64();
-                    num3 = (long)(checkOverflow ? checked(num4 - num5) : num4 - num5);
+                    ulong leftValue = left.ToUInt64();
+                    ulong rightValue = right.ToUInt64();
+                    difference = (long)(checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue);
                 }
                 else
                 {
-                    long num4 = left.ToInt64();
-                    long num5 = right.ToInt64();
-                    num3 = checkOverflow ? checked(num4 - num5) : num4 - num5;
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
+                    difference = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                 }
-                intPtr = new IntPtr(num3);
+                intPtr = new IntPtr(difference);
             }
             object boxed = Pointer.Box(intPtr.ToPointer(), pointer.GetNativeType());
             return new PointerValue(boxed, pointer.GetNativeType());
@@ -238,7 +237,7 @@ public partial class DynamicCodeEmitter
 
         public override TypeCode GetTypeCode()
         {
-            // Reports the process word size; AddOffset, SubtractOffset and Subtract all branch on
+            // Reports the process word size; AddOffset, SubtractOffset and Compare all branch on
             // this value.
             if (IntPtr.Size != 4)
             {
@@ -266,9 +265,9 @@ public partial class DynamicCodeEmitter
         /// Converts the integer address wrapper, so the result comes from the address number rather
         /// than from the pointer box.
         /// </summary>
-        public override object ChangeType(Type type, bool flag)
+        public override object ChangeType(Type targetType, bool fromUnsigned)
         {
-            return innerValue.ChangeType(type, flag);
+            return innerValue.ChangeType(targetType, fromUnsigned);
         }
 
         public override Type GetNativeType()
@@ -324,9 +323,9 @@ public partial class DynamicCodeEmitter
                 // constructor. The field values are then written into the new box, so
                 // reference-typed fields end up shared between original and copy.
                 obj = Activator.CreateInstance(type);
-                for (int num = 0; num < fields.Length; num++)
+                for (int i = 0; i < fields.Length; i++)
                 {
-                    FieldInfo fieldInfo = fields[num];
+                    FieldInfo fieldInfo = fields[i];
                     fieldInfo.SetValue(obj, fieldInfo.GetValue(copiedObject));
                 }
             }

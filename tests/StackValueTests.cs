@@ -117,11 +117,11 @@ public partial class DynamicCodeEmitter
     [Fact]
     public void ComparisonsGiveTheirFlags()
     {
-      Assert.Equal(64, PointerValue.Subtract(Address(0x1000), Address(0x1000), false).ToInt32());
-      Assert.Equal(2, PointerValue.Subtract(Address(0x1000), Address(0x2000), true).ToInt32());
-      Assert.Equal(8, PointerValue.Subtract(Address(0x2000), Address(0x1000), false).ToInt32());
-      Assert.Equal(8, PointerValue.Subtract(Address(-1), new Int32Value(1), true).ToInt32());
-      Assert.Equal(2, PointerValue.Subtract(Address(-1), new Int32Value(1), false).ToInt32());
+      Assert.Equal(64, PointerValue.Compare(Address(0x1000), Address(0x1000), false).ToInt32());
+      Assert.Equal(2, PointerValue.Compare(Address(0x1000), Address(0x2000), true).ToInt32());
+      Assert.Equal(8, PointerValue.Compare(Address(0x2000), Address(0x1000), false).ToInt32());
+      Assert.Equal(8, PointerValue.Compare(Address(-1), new Int32Value(1), true).ToInt32());
+      Assert.Equal(2, PointerValue.Compare(Address(-1), new Int32Value(1), false).ToInt32());
       object shared = new object();
       Assert.Equal(64, ExceptionValue.CompareValues(new ExceptionValue(shared), new ExceptionValue(shared)).ToInt32());
       Assert.Equal(64, ExceptionValue.CompareValues(new ExceptionValue(null), new ExceptionValue(null)).ToInt32());
